@@ -341,10 +341,19 @@ namespace Sru
             try
             {
                 string xml = "";
-                url = baseURL + "?operation=searchRetrieve&version=1.1&query=" + sQuery +
+                url = baseURL + "?operation=searchRetrieve&version=" + this.Version + "&query=" + sQuery +
                     "&recordSchema=" + sSchema + "&startRecord=" + intstart.ToString() + "&maximumRecords=" +
                     intMax.ToString();
                 hwrRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+                // Set_Proxy applies as in sruQuery: an empty or invalid proxy string is ignored.
+                try
+                {
+                    if (Set_Proxy != null && Set_Proxy != "")
+                    {
+                        hwrRequest.Proxy = new WebProxy(new Uri(Set_Proxy));
+                    }
+                }
+                catch {/*ignore error*/ }
                 hwrRequest.UserAgent = cUserAgent;
                 WebResponse wr;
                 wr = hwrRequest.GetResponse();
