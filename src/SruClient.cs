@@ -151,10 +151,10 @@ namespace Sru
                 WebResponse wr;
                 wr = hwrRequest.GetResponse();
                 xs = wr.GetResponseStream();
-                StreamReader sr = new StreamReader(xs);
-                 
-                rawXML = sr.ReadToEnd();
-                sr.Close();
+                using (StreamReader sr = new StreamReader(xs))
+                {
+                    rawXML = sr.ReadToEnd();
+                }
                 xtrReader = new XmlTextReader(rawXML, System.Xml.XmlNodeType.Document, null); 
                 xtrReader.XmlResolver = null;
             }
@@ -166,8 +166,9 @@ namespace Sru
                 return false;
             }
             // This keeps the last recordPosition seen in the page, meaning the highest position
-            // returned so far. It stays "1" if the server sends no positions.
-            string RecordPosition = "1";
+            // returned so far. Where the server sends no positions, each record counts one on
+            // from intstart - 1.
+            string RecordPosition = (intstart - 1).ToString();
             while (xtrReader.Read())
             {
                 if (xtrReader.NodeType == XmlNodeType.Element)
@@ -184,6 +185,7 @@ namespace Sru
                         // ReadInnerXml moves the reader past the element, so each record's XML is
                         // stored once as a string.
                         RecordSet.Add(xtrReader.ReadInnerXml());
+                        RecordPosition = (Convert.ToInt32(RecordPosition) + 1).ToString();
                     }
                     if (xtrReader.Name.IndexOf("recordPosition") > -1)
                     {
@@ -193,20 +195,23 @@ namespace Sru
             }
             xtrReader.Close();
             // The next page is fetched only while the last position is below both the server's
-            // total and intMax. For example, with a total of 50, intMax 25 and 10 records
-            // returned, the next call gets start 11 and maximum 15. Convert.ToInt32 throws if
-            // either value isn't numeric.
+            // total and the last position wanted, intstart + intMax - 1. For example, with a total
+            // of 50, start 1, intMax 25 and 10 records returned, the next call gets start 11 and
+            // maximum 15. Convert.ToInt32 throws if either value isn't numeric.
             if (Convert.ToInt32(RecordPosition) < Convert.ToInt32(RetrievedRecords) && 
-                Convert.ToInt32(RecordPosition) < intMax)
+                Convert.ToInt32(RecordPosition) < intstart + intMax - 1)
             {
                 // The follow-up pages add to RecordSet and rawXML before any titles are pulled out
-                // below. This way titles cover every page.
-                sruQuery_Ex(sQuery, Convert.ToInt32(RecordPosition) + 1, (intMax - Convert.ToInt32(RecordPosition)), sSchema, intMax);
+                // below. This way titles cover every page. A page that fails fails the query.
+                if (!sruQuery_Ex(sQuery, Convert.ToInt32(RecordPosition) + 1, (intstart + intMax - 1 - Convert.ToInt32(RecordPosition)), sSchema, intstart + intMax - 1))
+                {
+                    return false;
+                }
             }
             
             // The title list follows RecordSet. "Undefined" stands in for a record with no title,
-            // so that in MODS and DC the title index stays lined up with the record index. Schemas
-            // other than these three cases add no titles.
+            // so that in MODS and DC the title index stays lined up with the record index. MARC21XML
+            // is read as MARCXML; other schemas add no titles.
             for (int i = 0; i < RecordSet.Count; i++)
             {
                 switch (sSchema.ToLower())
@@ -282,6 +287,7 @@ namespace Sru
                         }
                         break;
                     
+                    case "marc21xml":
                     case "marcxml":
                         manager.AddNamespace("marc", "http://www.loc.gov/MARC21/slim");
                         {
@@ -358,12 +364,13 @@ namespace Sru
                 WebResponse wr;
                 wr = hwrRequest.GetResponse();
                 xs = wr.GetResponseStream();
-                StreamReader sr = new StreamReader(xs);
-                xml = sr.ReadToEnd();
+                using (StreamReader sr = new StreamReader(xs))
+                {
+                    xml = sr.ReadToEnd();
+                }
                 // rawXML becomes the pages joined one after another. The combined text is no
                 // longer a single XML document.
                 rawXML = rawXML + xml;
-                sr.Close();
                 xtrReader = new XmlTextReader(xml, System.Xml.XmlNodeType.Document, null); 
                 xtrReader.XmlResolver = null;
             }
@@ -372,7 +379,7 @@ namespace Sru
                 this.ErrorMessage = e.Message + "\n<br>Unable to connect to " + baseURL;
                 return false;
             }
-            string RecordPosition = "1";
+            string RecordPosition = (intstart - 1).ToString();
             while (xtrReader.Read())
             {
                 if (xtrReader.NodeType == XmlNodeType.Element)
@@ -384,6 +391,7 @@ namespace Sru
                     if (xtrReader.Name.IndexOf("recordData") > -1)
                     {
                         RecordSet.Add(xtrReader.ReadInnerXml());
+                        RecordPosition = (Convert.ToInt32(RecordPosition) + 1).ToString();
                     }
                     if (xtrReader.Name.IndexOf("recordPosition") > -1)
                     {
@@ -392,12 +400,12 @@ namespace Sru
                 }
             }
             // Positions run across the whole result set, so the check uses the overall total
-            // rather than the size of this page. Each call starts one after the last position,
-            // which moves the loop forward as long as the server returns increasing positions.
+            // rather than the size of this page. Each call starts one after the last position, and
+            // a page that doesn't move it past intstart - 1 ends the loop.
             if (Convert.ToInt32(RecordPosition) < Convert.ToInt32(RetrievedRecords) && 
-                Convert.ToInt32(RecordPosition) < total)
+                Convert.ToInt32(RecordPosition) < total && Convert.ToInt32(RecordPosition) >= intstart)
             {
-                sruQuery_Ex(sQuery, Convert.ToInt32(RecordPosition) + 1, (total - Convert.ToInt32(RecordPosition)), sSchema, total);
+                return sruQuery_Ex(sQuery, Convert.ToInt32(RecordPosition) + 1, (total - Convert.ToInt32(RecordPosition)), sSchema, total);
             }
             return true;
         }

@@ -1,7 +1,10 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Sru.Stubs;
 using Xunit;
 
@@ -32,6 +35,40 @@ namespace Sru.Tests
             return "http://127.0.0.1:" + port + "/";
         }
 
+        // Answers one request with each page in turn and then stops, so that a request after the
+        // last page can't connect. Each request's URL is added to requests.
+        private static string Serve(List<string> requests, params string[] pages)
+        {
+            int port = FreePort();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                foreach (string page in pages)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    requests.Add(context.Request.RawUrl);
+                    byte[] body = Encoding.UTF8.GetBytes(page);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+                listener.Stop();
+            }) { IsBackground = true }.Start();
+            return "http://127.0.0.1:" + port + "/sru";
+        }
+
+        // A page of DC records with these titles, without the optional recordPosition elements.
+        private static string Page(int total, params string[] titles)
+        {
+            string page = "<searchRetrieveResponse><numberOfRecords>" + total + "</numberOfRecords><records>";
+            foreach (string sTitle in titles)
+            {
+                page += "<record><recordData><dc><title>" + sTitle + "</title></dc></recordData></record>";
+            }
+            return page + "</records></searchRetrieveResponse>";
+        }
+
         private static SruClient Client()
         {
             SruClient client = new SruClient();
@@ -52,6 +89,17 @@ namespace Sru.Tests
             Assert.True(client.sruQuery("history", 1, 7, "marcxml"));
             Assert.Equal(7, client.RecordSet.Count);
             Assert.Equal(cTitles.Take(7), client.title.Cast<string>());
+
+            // A start other than 1 still gets intMax records where the server's pages are smaller.
+            Assert.True(client.sruQuery("history", 3, 8, "marcxml"));
+            Assert.Equal(cTitles.Skip(2).Take(8), client.title.Cast<string>());
+
+            // Without recordPosition, the records counted give the next start.
+            List<string> requests = new List<string>();
+            client.baseURL = Serve(requests, Page(3, "a", "b"), Page(3, "c"));
+            Assert.True(client.sruQuery("q", 1, 3, "dc"));
+            Assert.Equal(new[] { "a", "b", "c" }, client.title.Cast<string>());
+            Assert.Contains("&startRecord=3&maximumRecords=1", requests[1]);
         }
 
         [Theory]
@@ -66,13 +114,13 @@ namespace Sru.Tests
         }
 
         [Fact]
-        public void ThreeArgumentQuery_UsesMarc21XmlAndGivesNoTitles()
+        public void ThreeArgumentQuery_UsesMarc21XmlWithMarcTitles()
         {
             SruClient client = Client();
             Assert.True(client.sruQuery("history", 1, 12));
             Assert.Equal(12, client.RecordSet.Count);
             Assert.Contains("Oral history", (string)client.RecordSet[10]);
-            Assert.Empty(client.title);
+            Assert.Equal(cTitles, client.title.Cast<string>());
         }
 
         [Fact]
@@ -101,11 +149,15 @@ namespace Sru.Tests
         }
 
         [Fact]
-        public void ClosedPort_ReturnsFalseWithErrorMessage()
+        public void ConnectionError_OnAnyPageReturnsFalseWithErrorMessage()
         {
             SruClient client = new SruClient();
             client.baseURL = "http://127.0.0.1:" + FreePort() + "/sru";
             Assert.False(client.sruQuery("history", 1, 12, "dc"));
+            Assert.Contains("Unable to connect to " + client.baseURL, client.ErrorMessage);
+
+            client.baseURL = Serve(new List<string>(), Page(4, "a", "b"), Page(4, "c"));
+            Assert.False(client.sruQuery("q", 1, 4, "dc"));
             Assert.Contains("Unable to connect to " + client.baseURL, client.ErrorMessage);
         }
 
