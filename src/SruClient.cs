@@ -198,12 +198,13 @@ namespace Sru
             // total and the last position wanted, intstart + intMax - 1. For example, with a total
             // of 50, start 1, intMax 25 and 10 records returned, the next call gets start 11 and
             // maximum 15. Convert.ToInt32 throws if either value isn't numeric.
+            int intLast = intstart + intMax - 1;
             if (Convert.ToInt32(RecordPosition) < Convert.ToInt32(RetrievedRecords) && 
-                Convert.ToInt32(RecordPosition) < intstart + intMax - 1)
+                Convert.ToInt32(RecordPosition) < intLast)
             {
                 // The follow-up pages add to RecordSet and rawXML before any titles are pulled out
                 // below. This way titles cover every page. A page that fails fails the query.
-                if (!sruQuery_Ex(sQuery, Convert.ToInt32(RecordPosition) + 1, (intstart + intMax - 1 - Convert.ToInt32(RecordPosition)), sSchema, intstart + intMax - 1))
+                if (!sruQuery_Ex(sQuery, Convert.ToInt32(RecordPosition) + 1, (intLast - Convert.ToInt32(RecordPosition)), sSchema, intLast))
                 {
                     return false;
                 }
