@@ -83,14 +83,14 @@ namespace Sru
         /// <summary>
         /// Defaults to a schema name of "MARC21XML" and converts to MARC.
         /// </summary>
-        public System.Boolean sruQuery(string sURL, int intstart, int intMax)
+        public System.Boolean sruQuery(string sQuery, int intstart, int intMax)
         {
-            return sruQuery(sURL, intstart, intMax, "MARC21XML", true);
+            return sruQuery(sQuery, intstart, intMax, "MARC21XML", true);
         }
 
-        public System.Boolean sruQuery(string sURL, int intstart, int intMax, String sSchema)
+        public System.Boolean sruQuery(string sQuery, int intstart, int intMax, String sSchema)
         {
-            return sruQuery(sURL, intstart, intMax, sSchema, true);
+            return sruQuery(sQuery, intstart, intMax, sSchema, true);
         }
 
         /// <summary>
