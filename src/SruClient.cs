@@ -332,10 +332,11 @@ namespace Sru
 
 
         /// <summary>
-        /// Fetches one more page for sruQuery and recurses until the total or the requested maximum
-        /// is reached. It appends to RecordSet and rawXML and overwrites RetrievedRecords.
+        /// Fetches one more page for sruQuery and recurses until the server's total or intLast, the
+        /// last position wanted, is reached. It appends to RecordSet and rawXML and overwrites
+        /// RetrievedRecords.
         /// </summary>
-        public System.Boolean sruQuery_Ex(string sQuery, int intstart, int intMax, String sSchema, int total)
+        public System.Boolean sruQuery_Ex(string sQuery, int intstart, int intMax, String sSchema, int intLast)
         {
             string url = "";
             Stream xs;
@@ -400,13 +401,13 @@ namespace Sru
                     }
                 }
             }
-            // Positions run across the whole result set, so the check uses the overall total
-            // rather than the size of this page. Each call starts one after the last position, and
-            // a page that doesn't move it past intstart - 1 ends the loop.
+            // Positions run across the whole result set, so the check uses the last position
+            // wanted overall rather than the size of this page. Each call starts one after the last
+            // position, and a page that doesn't move it past intstart - 1 ends the loop.
             if (Convert.ToInt32(RecordPosition) < Convert.ToInt32(RetrievedRecords) && 
-                Convert.ToInt32(RecordPosition) < total && Convert.ToInt32(RecordPosition) >= intstart)
+                Convert.ToInt32(RecordPosition) < intLast && Convert.ToInt32(RecordPosition) >= intstart)
             {
-                return sruQuery_Ex(sQuery, Convert.ToInt32(RecordPosition) + 1, (total - Convert.ToInt32(RecordPosition)), sSchema, total);
+                return sruQuery_Ex(sQuery, Convert.ToInt32(RecordPosition) + 1, (intLast - Convert.ToInt32(RecordPosition)), sSchema, intLast);
             }
             return true;
         }
