@@ -342,9 +342,6 @@ namespace Sru
             Stream xs;
             HttpWebRequest hwrRequest;
             XmlTextReader xtrReader;
-            XmlDocument xDoc = new XmlDocument();
-            xDoc.XmlResolver = null;     //This is a security hack to defeat external entity exploits
-            XmlNamespaceManager manager = new XmlNamespaceManager(xDoc.NameTable);
 
             try
             {
